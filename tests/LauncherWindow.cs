@@ -20,6 +20,7 @@ namespace Maincrampf.Tests {
     internal sealed class LauncherWindow : IDisposable {
         public readonly string Root, AppFolder, Config;
         public Launcher Form;
+        public HttpsServer Server;
         public readonly List<string> Warnings = new List<string>();
         bool open = true;
         readonly Thread watcher;
@@ -32,8 +33,26 @@ namespace Maincrampf.Tests {
             Directory.CreateDirectory(Config);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Config);
+            // The templates that ship beside the exe, as the install puts them in the app folder.
+            string templates = Path.Combine(AppFolder, "TLauncherProfile");
+            Directory.CreateDirectory(templates);
+            foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TLauncherProfile"))) File.Copy(file, Path.Combine(templates, Path.GetFileName(file)));
             watcher = new Thread(CloseWarnings) { IsBackground = true };
             watcher.Start();
+        }
+
+        /// <summary>Captures a client folder holding these mods into release.</summary>
+        public static Pack Capture(string client, string release, params string[] mods) {
+            Directory.CreateDirectory(Path.Combine(client, "mods"));
+            foreach (string mod in mods) File.WriteAllText(Path.Combine(client, "mods", mod), mod);
+            return Release.Capture(client, release);
+        }
+
+        /// <summary>Publishes a release of these mods over HTTPS and names its address in release-url.txt.</summary>
+        public void Serve(params string[] mods) {
+            Server = new HttpsServer(Path.Combine(Root, "site"));
+            Capture(Path.Combine(Root, "client"), Path.Combine(Server.Folder, "pack"), mods);
+            File.WriteAllText(Path.Combine(AppFolder, "release-url.txt"), Server.Address + "pack/release.json");
         }
 
         public static string Stub(string name) { return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", name)); }
@@ -110,6 +129,7 @@ namespace Maincrampf.Tests {
             Volatile.Write(ref open, false);
             watcher.Join();
             if (Form != null) Form.Dispose();
+            if (Server != null) Server.Dispose();
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
             Directory.Delete(Root, true);

@@ -8,11 +8,9 @@ namespace Maincrampf.Tests {
     public class PrismTests {
         /// <summary>Captures a client with these mods into the app folder's release and saves the stand-in Prism in settings.json.</summary>
         static string Prepare(LauncherWindow window, params string[] mods) {
-            string client = Path.Combine(window.Root, "client"), prism = Path.Combine(window.Root, "prism");
-            Directory.CreateDirectory(Path.Combine(client, "mods"));
+            string prism = Path.Combine(window.Root, "prism");
             Directory.CreateDirectory(prism);
-            foreach (string mod in mods) File.WriteAllText(Path.Combine(client, "mods", mod), mod);
-            Release.Capture(client, Path.Combine(window.AppFolder, "release"));
+            LauncherWindow.Capture(Path.Combine(window.Root, "client"), Path.Combine(window.AppFolder, "release"), mods);
             Files.Write(Path.Combine(window.AppFolder, "settings.json"), new Preferences { PrismExe = LauncherWindow.Stub("prismlauncher.exe"), PrismRoot = prism });
             return prism;
         }
@@ -80,8 +78,7 @@ namespace Maincrampf.Tests {
             LauncherWindow.Run(window => {
                 string prism = Prepare(window, "required.jar");
                 window.Open();
-                File.WriteAllText(Path.Combine(window.Root, "client", "mods", "entityculling-1.jar"), "new");
-                Release.Capture(Path.Combine(window.Root, "client"), Path.Combine(window.AppFolder, "release"));
+                LauncherWindow.Capture(Path.Combine(window.Root, "client"), Path.Combine(window.AppFolder, "release"), "entityculling-1.jar");
                 Assert.StartsWith("Появились необязательные моды.", window.Click("Играть"));
                 Assert.Equal(new object[] { "Entity Culling" }, window.Get<CheckedListBox>("choices").Items.Cast<object>());
                 Assert.False(Directory.Exists(Path.Combine(prism, "instances", "maincrampf-managed", "minecraft", "mods")));
