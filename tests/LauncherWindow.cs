@@ -119,7 +119,7 @@ namespace Maincrampf.Tests {
                 foreach (Form box in Application.OpenForms.Cast<Form>().Where(form => form != Form).ToArray()) box.BeginInvoke(new Action(delegate {
                     if (box.IsDisposed || !box.Visible) return;
                     Warnings.Add(string.Join(" ", box.Controls.Cast<Control>().Select(control => control.Text)));
-                    box.Close();
+                    if (box.AcceptButton != null) box.AcceptButton.PerformClick(); else box.Close();
                 }));
                 Thread.Sleep(100);
             }
