@@ -304,8 +304,7 @@ namespace Maincrampf {
                 // following Load with an empty address reads the just-captured release.
                 manifest.Clear();
                 Remember();
-                Release published = await Task.Run(delegate { return Release.Load("", localRelease); });
-                release = published;
+                release = await Task.Run(delegate { return Release.Load("", localRelease); });
                 ShowOptions();
             });
         }

@@ -30,8 +30,8 @@ internal sealed class PerformanceDefaults {
     public static PerformanceDefaults Detect() {
         // The API requires Length to be set to the struct size before the call.
         MemoryStatus status = new MemoryStatus { Length = (uint)Marshal.SizeOf(typeof(MemoryStatus)) };
-        ulong gib = GlobalMemoryStatusEx(ref status) ? status.TotalPhysical / 1048576UL : 0UL;
-        return new PerformanceDefaults(gib, Environment.ProcessorCount);
+        ulong memoryMiB = GlobalMemoryStatusEx(ref status) ? status.TotalPhysical / 1048576UL : 0UL;
+        return new PerformanceDefaults(memoryMiB, Environment.ProcessorCount);
     }
     /// <summary>
     /// For example, 16384 MiB with 12 processors gives full graphics, 6144 MiB and distance 12,
