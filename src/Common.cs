@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Management;
 using System.Net;
 using System.Net.Cache;
 using System.Runtime.ExceptionServices;
@@ -21,7 +20,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace Maincrampf
 {
@@ -175,7 +173,7 @@ namespace Maincrampf
             {
                 var request = (HttpWebRequest)WebRequest.Create(address);
                 request.AllowAutoRedirect = false; request.UserAgent = "Maincrampf/1.0";
-                request.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.Reload);
+                request.CachePolicy = new RequestCachePolicy(RequestCacheLevel.Reload);
                 request.Timeout = 20000; request.ReadWriteTimeout = 20000;
                 var response = (HttpWebResponse)request.GetResponse();
                 if (response.StatusCode == HttpStatusCode.OK) return response;
@@ -229,15 +227,13 @@ namespace Maincrampf
                 if (!File.Exists(target) || Files.Hash(target) != hash) { string temp = target + "." + Guid.NewGuid().ToString("N") + ".tmp"; try { File.Copy(path, temp); if (Files.Hash(temp) != hash) throw new IOException("Исходный мод изменился во время копирования: " + name); if (File.Exists(target)) File.Replace(temp, target, null); else File.Move(temp, target); } finally { if (File.Exists(temp)) File.Delete(temp); } }
                 mods.Add(new Mod { Name = name, Sha256 = hash, Option = OptionFor(name) });
             }
-            {
-                // The capture time becomes the pack version, so each capture gets a new version.
-                var pack = new Pack { Version = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), Mods = mods.ToArray() };
-                // The constructor runs only to apply the same validation as Load before
-                // release.json is written.
-                new Release(pack, null, objects);
-                Files.Write(Path.Combine(local, "release.json"), pack);
-                return pack;
-            }
+            // The capture time becomes the pack version, so each capture gets a new version.
+            var pack = new Pack { Version = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), Mods = mods.ToArray() };
+            // The constructor runs only to apply the same validation as Load before
+            // release.json is written.
+            new Release(pack, null, objects);
+            Files.Write(Path.Combine(local, "release.json"), pack);
+            return pack;
         }
         /// <summary>
         /// Files with one of a few known name prefixes become switchable groups; all others return
@@ -295,7 +291,7 @@ namespace Maincrampf
                 // is checked again. The first inner error is rethrown with its own type and stack,
                 // so callers catch, for example, InvalidDataException instead of
                 // AggregateException.
-                int prepared = 0; try { System.Threading.Tasks.Parallel.ForEach(active, new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = 6 }, mod => { string destination = Path.Combine(stage, mod.Name); string current = Path.Combine(mods, mod.Name); if (Matches(current, mod.Sha256)) { File.Copy(current, destination); if (!Matches(destination, mod.Sha256)) throw new IOException("Мод изменился во время проверки: " + mod.Name); } else { Fetch(mod, destination); } int count = System.Threading.Interlocked.Increment(ref prepared); progress("Готово " + count + " из " + active.Length + ": " + mod.Name); }); } catch (AggregateException ex) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.Flatten().InnerExceptions[0]).Throw(); throw; }
+                int prepared = 0; try { Parallel.ForEach(active, new ParallelOptions { MaxDegreeOfParallelism = 6 }, mod => { string destination = Path.Combine(stage, mod.Name); string current = Path.Combine(mods, mod.Name); if (Matches(current, mod.Sha256)) { File.Copy(current, destination); if (!Matches(destination, mod.Sha256)) throw new IOException("Мод изменился во время проверки: " + mod.Name); } else { Fetch(mod, destination); } int count = Interlocked.Increment(ref prepared); progress("Готово " + count + " из " + active.Length + ": " + mod.Name); }); } catch (AggregateException ex) { ExceptionDispatchInfo.Capture(ex.Flatten().InnerExceptions[0]).Throw(); throw; }
                 // The new state file goes into the staging folder, so the swapped-in folder
                 // records which names it manages.
                 Files.Write(Path.Combine(stage, StateFile), new Pack { Version = Contents.Version, Mods = active });
